@@ -81,6 +81,29 @@ namespace Sessions
             aqp( false );
         }
 
+        private void aqp( bool disposing )
+        {
+            if ( closing )
+            {
+                return;
+            }
+            closing = true;
+            if ( disposing )
+            {
+                devices.Invoke( delegate( Dictionary<int, VirtualDeviceStream> streams )
+                {
+                    foreach ( VirtualDeviceStream stream in streams.Values )
+                    {
+                        stream.Dispose();
+                    }
+                    streams.Clear();
+                    return 0;
+                } );
+            }
+            diskControl = null;
+            diskControlExtended = null;
+        }
+
         /// <summary>
         /// Passed to native code: field order, count and uint width must match the native layout;
         /// eleven 4-byte fields give 44 bytes.
@@ -243,6 +266,16 @@ namespace Devices
             arn( false );
         }
 
+        private void arn( bool disposing )
+        {
+            if ( disposed )
+            {
+                return;
+            }
+            disposed = true;
+            deviceEnumerator = null;
+        }
+
         private partial struct DeviceOperationContext : IDeviceSource
         {
             private object syncRoot;
@@ -258,6 +291,11 @@ namespace Devices
                 syncRoot = new object();
                 this.owner = owner;
                 this.request = request;
+            }
+
+            public dc GetSource()
+            {
+                return owner.engine;
             }
         }
 
@@ -279,6 +317,15 @@ namespace Devices
                 ary( true );
 
                 GC.SuppressFinalize( this );
+            }
+
+            private unsafe void ary( bool disposing )
+            {
+                lock ( syncRoot )
+                {
+                    owner = null;
+                    request = null;
+                }
             }
         }
 

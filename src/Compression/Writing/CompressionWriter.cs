@@ -68,6 +68,11 @@ namespace Compression.Writing
 
 		#region Methods
 
+		private void SetCompressionLevel(CompressionLevel compressionLevel)
+		{
+			this.compressionLevel = compressionLevel;
+		}
+
 		/// <summary>
 		/// Returns a <see cref="T:System.String"></see> that represents the current <see cref="T:System.Object"></see>.
 		/// </summary>

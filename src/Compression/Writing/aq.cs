@@ -12,6 +12,8 @@ using Melretro.SQLsafe.Shared.Licensing;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
+using Microsoft.VisualBasic.Devices;
+
 using Sessions;
 
 namespace Compression.Writing
@@ -102,6 +104,17 @@ namespace Sessions
 
             operationSettingsChangedEvent.Set();
         }
+
+        //----------------------------------------------------------------------
+        public PerformanceInformation GetPerformanceInformation()
+        {
+            ComputerInfo computerInfo = new ComputerInfo();
+            PerformanceInformation information = new PerformanceInformation();
+            information.ProcessorCount = Environment.ProcessorCount;
+            information.TotalPhysicalMemory = computerInfo.TotalPhysicalMemory;
+            information.AvailablePhysicalMemory = computerInfo.AvailablePhysicalMemory;
+            return information;
+        }
     }
     #endregion
 
@@ -132,6 +145,20 @@ namespace Sessions
         {
             apm( false );
         }
+
+        private void apm( bool disposing )
+        {
+            if ( disposed )
+            {
+                return;
+            }
+            if ( disposing && lockFile != null )
+            {
+                lockFile.Dispose();
+                lockFile = null;
+            }
+            disposed = true;
+        }
     }
     #endregion
 }
@@ -156,6 +183,11 @@ namespace Compression.Writing
         private sealed partial class ExcludedHostSet
         {
             public Dictionary<string, int> Exclusions;
+
+            public void avg(string hostName)
+            {
+                Exclusions[hostName] = 0;
+            }
         }
 
         private sealed partial class LicensedHostIterator
@@ -184,6 +216,20 @@ namespace Compression.Writing
             {
                 state = initialState;
                 initialThreadId = Thread.CurrentThread.ManagedThreadId;
+            }
+
+            [DebuggerHidden]
+            IEnumerator<string> IEnumerable<string>.GetEnumerator()
+            {
+                // An iterator not yet started, on the thread that made it, is its own enumerator;
+                // otherwise a new one is made.
+                if (state == 0 && initialThreadId == Thread.CurrentThread.ManagedThreadId)
+                {
+                    return this;
+                }
+                LicensedHostIterator iterator = new LicensedHostIterator(0);
+                iterator.Owner = Owner;
+                return iterator;
             }
 
             [DebuggerHidden]
@@ -300,6 +346,24 @@ namespace Compression.Writing
                 get
                 {
                     return current;
+                }
+            }
+
+            string IEnumerator<string>.Current
+            {
+                [DebuggerHidden]
+                get
+                {
+                    return current;
+                }
+            }
+
+            private void avq()
+            {
+                state = -1;
+                if (Enumerator != null)
+                {
+                    Enumerator.Dispose();
                 }
             }
         }

@@ -1,0 +1,9 @@
+using System;
+
+namespace Melretro.SQLsafe.Shared.Service.Backup
+{
+	[Serializable]
+	public class BackupServiceConfig
+	{
+	}
+}

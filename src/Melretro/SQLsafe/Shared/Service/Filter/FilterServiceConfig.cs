@@ -1,0 +1,9 @@
+using System;
+
+namespace Melretro.SQLsafe.Shared.Service.Filter
+{
+	[Serializable]
+	public class FilterServiceConfig
+	{
+	}
+}
