@@ -169,7 +169,7 @@ namespace Sessions
         internal interface IDiskControlExtended
         {
             void QueryDiskByNameValue(
-                string name, DiskProperties properties );
+                string name, ref DiskProperties properties );
 
             void QueryDiskByIdExtended(
                 uint id, ref DiskProperties properties );
@@ -367,8 +367,8 @@ namespace Devices
         private enum DeviceErrorCode : uint
         {
             ERROR_SUCCESS = 0,
-            ERROR_NOT_SUPPORTED = 80,
-            ERROR_OPERATION_ABORTED = 2453,
+            ERROR_NOT_SUPPORTED = 50,
+            ERROR_OPERATION_ABORTED = 995,
             ERROR_HANDLE_EOF = 2147942438,
         }
     }
