@@ -35,7 +35,7 @@ namespace Melretro.SQLsafe.Service.Backup
 		/// <summary>
 		/// 	Pings the service.
 		/// </summary>
-		/// <returns>Alwasy <c>true</c>.</returns>
+		/// <returns>Always <c>true</c>.</returns>
 		public bool Ping()
 		{
 			ServiceHelper.NameRemotingThread("Ping");
@@ -71,13 +71,11 @@ namespace Melretro.SQLsafe.Service.Backup
 		public BackupServiceConfig GetBackupServiceConfig()
 		{
 			ServiceHelper.NameRemotingThread("GetBackupServiceConfig");
-			BackupServiceConfig retVal;
 			// Locking keeps a read from overlapping a write in progress.
 			lock (serviceConfigLock)
 			{
-				retVal = RegistrySettings.BackupService.BackupServiceConfig;
+				return RegistrySettings.BackupService.BackupServiceConfig;
 			}
-			return retVal;
 		}
 
 		/// <summary>
@@ -91,7 +89,6 @@ namespace Melretro.SQLsafe.Service.Backup
 		{
 			ServiceHelper.NameRemotingThread("SetBackupServiceConfig");
 			ArgumentHelper.AssertNotNull(serviceConfig, "serviceConfig");
-			bool retVal;
 			lock (serviceConfigLock)
 			{
 				try
@@ -107,9 +104,8 @@ namespace Melretro.SQLsafe.Service.Backup
 					ServiceConfigStore.Instance.Resume();
 				}
 				// Reached only when no exception escaped, so the result is true or an exception.
-				retVal = true;
+				return true;
 			}
-			return retVal;
 		}
 
 		/// <summary>
@@ -119,12 +115,10 @@ namespace Melretro.SQLsafe.Service.Backup
 		public FilterServiceConfig GetFilterServiceConfig()
 		{
 			ServiceHelper.NameRemotingThread("GetFilterServiceConfig");
-			FilterServiceConfig retVal;
 			lock (serviceConfigLock)
 			{
-				retVal = RegistrySettings.FilterService.FilterServiceConfig;
+				return RegistrySettings.FilterService.FilterServiceConfig;
 			}
-			return retVal;
 		}
 
 		/// <summary>
@@ -138,14 +132,12 @@ namespace Melretro.SQLsafe.Service.Backup
 		{
 			ServiceHelper.NameRemotingThread("SetFilterServiceConfig");
 			ArgumentHelper.AssertNotNull(serviceConfig, "serviceConfig");
-			bool retVal;
 			lock (serviceConfigLock)
 			{
 				// Unlike the backup configuration, this write neither pauses nor reloads work.
 				RegistrySettings.FilterService.FilterServiceConfig = serviceConfig;
-				retVal = true;
+				return true;
 			}
-			return retVal;
 		}
 
 		/// <summary>
