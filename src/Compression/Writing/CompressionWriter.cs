@@ -58,9 +58,8 @@ namespace Compression.Writing
 			CompressionLevel compressionLevel,
 			WorkQueue workQueue)
 		{
-			Random random = new Random();
 			// Random.Next(255) yields 0 to 254, so the start is 1 to 255.
-			lastProgressId = random.Next(255) + 1; //start at [1 , 256]
+			lastProgressId = new Random().Next(255) + 1;
 			this.workQueue = workQueue;
 			SetCompressionLevel(compressionLevel);
 		}
