@@ -53,7 +53,7 @@ namespace DatabaseStatusQueries
 
 				StringBuilder sqlCommand = new StringBuilder();
 
-				#region # 4068: Get Database Information
+				#region Get Database Information
 
 				sqlCommand.Append("SELECT TOP 1 ");
 
@@ -210,7 +210,7 @@ namespace DatabaseStatusQueries
 
 				#endregion
 
-				#region # 4071 : Get Database Role Membership
+				#region Get Database Role Membership
 
 				if (HasDbAccess)
 				{
